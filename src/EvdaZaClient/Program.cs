@@ -1,0 +1,21 @@
+using System.Configuration.Install;
+using System.ServiceProcess;
+
+namespace EvdaZa
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        static void Main()
+        {
+            ServiceBase[] ServicesToRun;
+            ServicesToRun = new ServiceBase[]
+            {
+                new EvdaZa()
+            };
+            ServiceBase.Run(ServicesToRun);
+        }
+    }
+}
