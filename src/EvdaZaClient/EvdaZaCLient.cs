@@ -741,6 +741,7 @@ namespace EvdaZa
             this.eventLog.Source = m_szServiceName;
             this._generalTimer = new System.Timers.Timer();
             this.ServiceName = m_szServiceName;
+            this.CanPauseAndContinue = true;
             ((System.ComponentModel.ISupportInitialize)(this.eventLog)).EndInit();
         }
 

@@ -28,7 +28,7 @@ namespace EvdaZa
                     RegistryKey sk1 = rk.OpenSubKey(subKeyExternal);
                     // If the RegistryKey exists I get its value
                     // or an empty string is returned.
-                    string value = sk1.GetValue(KeyName).ToString();
+                    string value = sk1.GetValue(KeyName, "").ToString();
                     // Once all the keys are got, hit the close button.
                     sk1.Close();
                     rk.Close();
@@ -39,7 +39,7 @@ namespace EvdaZa
                     RegistryKey sk1 = rk.OpenSubKey(subKeyGeust);
                     // If the RegistryKey exists I get its value
                     // or an empty string is returned.
-                    string value = sk1.GetValue(KeyName).ToString();
+                    string value = sk1.GetValue(KeyName, "").ToString();
                     // Once all the keys are got, hit the close button.
                     sk1.Close();
                     rk.Close();
@@ -67,7 +67,7 @@ namespace EvdaZa
                 RegistryKey sk1 = rk.OpenSubKey(subKeyExternal);
                 // If the RegistryKey exists I get its value
                 // or an empty string is returned.
-                string value = sk1.GetValue(KeyName).ToString();
+                string value = sk1.GetValue(KeyName, "").ToString();
                 // Once all the keys are got, hit the close button.
                 sk1.Close();
                 rk.Close();
