@@ -199,7 +199,7 @@ namespace EvdaZa
                                 // for internal nic
                                 string[] privateIPAddress = entry.Read(HCUtils.PrivateIPAddress).ToString().Split(',');
                                 string[] privateSubnetMask = entry.Read(HCUtils.PrivateSubNetMask).ToString().Split(',');
-                                string[] privateDefaultGateway = entry.Read(HCUtils.PublicDefaultGateWay).ToString().Split(',');
+                                string[] privateDefaultGateway = entry.Read(HCUtils.PrivateDefaultGateWay).ToString().Split(',');
                                 string[] privatePreferredDNS = entry.Read(HCUtils.PrivatePrefferedDNS).ToString().Split(',');
 
                                 ArrayList physicalNICS = mSettings.getPysicalNICNames();
@@ -306,7 +306,7 @@ namespace EvdaZa
                                 // for internal nic
                                 string[] privateIPAddress = entry.Read(HCUtils.PrivateIPAddress).ToString().Split(',');
                                 string[] privateSubnetMask = entry.Read(HCUtils.PrivateSubNetMask).ToString().Split(',');
-                                string[] privateDefaultGateway = entry.Read(HCUtils.PublicDefaultGateWay).ToString().Split(',');
+                                string[] privateDefaultGateway = entry.Read(HCUtils.PrivateDefaultGateWay).ToString().Split(',');
                                 string[] privatePreferredDNS = entry.Read(HCUtils.PrivatePrefferedDNS).ToString().Split(',');
 
                                 ArrayList physicalNICS = mSettings.getPysicalNICNames();

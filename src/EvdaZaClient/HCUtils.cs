@@ -23,6 +23,7 @@ namespace EvdaZa
         public const string PublicPrefferedDNS = "PublicPrefferedDNS";
         public const string PrivateIPAddress = "PrivateIPAddress";
         public const string PrivateSubNetMask = "PrivateSubNetMask";
+        public const string PrivateDefaultGateWay = "PrivateDefaultGateWay";
         public const string PrivatePrefferedDNS = "PrivatePrefferedDNS";
         public const string HCCommand = "HCCommand";
         public const string LastHCCommand = "LastHCCommand";

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace EvdaZa
 {
@@ -14,12 +15,12 @@ namespace EvdaZa
 
         public void changeComputerName(string name)
         {
-            runTool("wmic", "computersystem where name=\"" + Environment.MachineName + "\" call rename name=\"" + name + "\"");
+            runTool("wmic", "computersystem where name=\"" + Environment.MachineName + "\" call rename name=" + quote(name));
         }
 
         public void changeAdminPassword(string user, string password)
         {
-            runTool("net", "user " + user + " \"" + password + "\"");
+            runTool("net", "user " + user + " " + quote(password));
         }
 
         public void restartComputer()
@@ -122,6 +123,15 @@ namespace EvdaZa
         #endregion
 
         #region private methods
+
+        /// <summary>
+        /// Quotes an argument so that the tool reads it whole, quotes and backslashes included
+        /// </summary>
+        private static string quote(string argument)
+        {
+            argument = Regex.Replace(argument, "(\\\\*)\"", "$1$1\\\"");
+            return "\"" + Regex.Replace(argument, "(\\\\+)$", "$1$1") + "\"";
+        }
 
         /// <summary>
         /// Runs a Windows tool and waits for it to end

@@ -246,7 +246,7 @@ namespace EvdaZa
 
         private string subKeyExternal = "SOFTWARE\\Microsoft\\Virtual Machine\\External\\";
         private string subKeyGeust = "SOFTWARE\\Microsoft\\Virtual Machine\\Guest\\";
-        private string subKeyHC = "HKEY_LOCAL_MACHINE\\SOFTWARE\\EvriDor\\HyperVComponent";
+        private string subKeyHC = "SOFTWARE\\EvriDor\\HyperVComponent";
         private bool showError = false;
         RegistryKey baseRegistryKey = Registry.LocalMachine;
 

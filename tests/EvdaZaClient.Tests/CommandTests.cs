@@ -22,14 +22,16 @@ namespace EvdaZa.Tests
             Assert.Equal("Successful", Guest("HCStatus"));
         }
 
-        [Fact]
-        public void ChangeAdminPassword()
+        [Theory]
+        [InlineData(OldTaskTests.Password, "S3cret!")]
+        [InlineData("xaI5VhdiN/XXkPkr/gYisw==", "pa\"ss")]
+        public void ChangeAdminPassword(string encrypted, string password)
         {
-            External("HCCommand", "1.0|changeadminpassword|18|admin-password=" + OldTaskTests.Password);
+            External("HCCommand", "1.0|changeadminpassword|18|admin-password=" + encrypted);
 
             RunJob();
 
-            Assert.Equal(new[] { OldTaskTests.SetPassword }, Log());
+            Assert.Equal(new[] { "net user administrator " + password }, Log());
         }
 
         [Fact]

@@ -51,6 +51,7 @@ namespace EvdaZa.Tests
             External("PublicPrefferedDNS", "203.0.113.53");
             External("PrivateIPAddress", "10.0.0.5");
             External("PrivateSubNetMask", "255.0.0.0");
+            External("PrivateDefaultGateWay", "10.0.0.1");
 
             RunJob();
 
@@ -58,7 +59,7 @@ namespace EvdaZa.Tests
                 ListNics,
                 "netsh interface ip set address name=Ethernet source=static addr=203.0.113.5 mask=255.255.255.0 gateway=203.0.113.1 gwmetric=1",
                 "netsh interface ip set dns name=Ethernet source=static addr=203.0.113.53 register=primary",
-                "netsh interface ip set address name=Internal source=static addr=10.0.0.5 mask=255.0.0.0 gateway=203.0.113.1 gwmetric=1" }, Log());
+                "netsh interface ip set address name=Internal source=static addr=10.0.0.5 mask=255.0.0.0 gateway=10.0.0.1 gwmetric=1" }, Log());
             Assert.Equal("1", Guest("Config3"));
         }
 
@@ -84,11 +85,12 @@ namespace EvdaZa.Tests
             External("AdminPassword", Password);
             External("PrivateIPAddress", "10.0.0.5");
             External("PrivateSubNetMask", "255.0.0.0");
+            External("PrivateDefaultGateWay", "10.0.0.1");
 
             RunJob();
 
             Assert.Equal(new[] { Rename, SetPassword, ListNics,
-                "netsh interface ip set address name=Ethernet source=static addr=10.0.0.5 mask=255.0.0.0",
+                "netsh interface ip set address name=Ethernet source=static addr=10.0.0.5 mask=255.0.0.0 gateway=10.0.0.1 gwmetric=1",
                 Restart }, Log());
             Assert.Equal("1", Guest("Config5"));
         }
