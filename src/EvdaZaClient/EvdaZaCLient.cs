@@ -191,16 +191,16 @@ namespace EvdaZa
                                 MachineSettings mSettings = new MachineSettings();
 
                                 // for both nics
-                                string[] publicIPAddress = entry.Read(HCUtils.PublicIPAddress).ToString().Split(',');
-                                string[] publicSubnetMask = entry.Read(HCUtils.PublicSubNetMask).ToString().Split(',');
-                                string[] publicDefaultGateway = entry.Read(HCUtils.PublicDefaultGateWay).ToString().Split(',');
-                                string[] publicPreferredDNS = entry.Read(HCUtils.PublicPrefferedDNS).ToString().Split(',');
+                                string[] publicIPAddress = entry.Read(HCUtils.PublicIPAddress).Split(',');
+                                string[] publicSubnetMask = entry.Read(HCUtils.PublicSubNetMask).Split(',');
+                                string[] publicDefaultGateway = entry.Read(HCUtils.PublicDefaultGateWay).Split(',');
+                                string[] publicPreferredDNS = entry.Read(HCUtils.PublicPrefferedDNS).Split(',');
 
                                 // for internal nic
-                                string[] privateIPAddress = entry.Read(HCUtils.PrivateIPAddress).ToString().Split(',');
-                                string[] privateSubnetMask = entry.Read(HCUtils.PrivateSubNetMask).ToString().Split(',');
-                                string[] privateDefaultGateway = entry.Read(HCUtils.PrivateDefaultGateWay).ToString().Split(',');
-                                string[] privatePreferredDNS = entry.Read(HCUtils.PrivatePrefferedDNS).ToString().Split(',');
+                                string[] privateIPAddress = entry.Read(HCUtils.PrivateIPAddress).Split(',');
+                                string[] privateSubnetMask = entry.Read(HCUtils.PrivateSubNetMask).Split(',');
+                                string[] privateDefaultGateway = entry.Read(HCUtils.PrivateDefaultGateWay).Split(',');
+                                string[] privatePreferredDNS = entry.Read(HCUtils.PrivatePrefferedDNS).Split(',');
 
                                 ArrayList physicalNICS = mSettings.getPysicalNICNames();
                                 string pNicName = string.Empty;
@@ -298,16 +298,16 @@ namespace EvdaZa
                                 //Second set the ip adress for external and internal nics
                                 // first get the values
                                 // for both nics
-                                string[] publicIPAddress = entry.Read(HCUtils.PublicIPAddress).ToString().Split(',');
-                                string[] publicSubnetMask = entry.Read(HCUtils.PublicSubNetMask).ToString().Split(',');
-                                string[] publicDefaultGateway = entry.Read(HCUtils.PublicDefaultGateWay).ToString().Split(',');
-                                string[] publicPreferredDNS = entry.Read(HCUtils.PublicPrefferedDNS).ToString().Split(',');
+                                string[] publicIPAddress = entry.Read(HCUtils.PublicIPAddress).Split(',');
+                                string[] publicSubnetMask = entry.Read(HCUtils.PublicSubNetMask).Split(',');
+                                string[] publicDefaultGateway = entry.Read(HCUtils.PublicDefaultGateWay).Split(',');
+                                string[] publicPreferredDNS = entry.Read(HCUtils.PublicPrefferedDNS).Split(',');
 
                                 // for internal nic
-                                string[] privateIPAddress = entry.Read(HCUtils.PrivateIPAddress).ToString().Split(',');
-                                string[] privateSubnetMask = entry.Read(HCUtils.PrivateSubNetMask).ToString().Split(',');
-                                string[] privateDefaultGateway = entry.Read(HCUtils.PrivateDefaultGateWay).ToString().Split(',');
-                                string[] privatePreferredDNS = entry.Read(HCUtils.PrivatePrefferedDNS).ToString().Split(',');
+                                string[] privateIPAddress = entry.Read(HCUtils.PrivateIPAddress).Split(',');
+                                string[] privateSubnetMask = entry.Read(HCUtils.PrivateSubNetMask).Split(',');
+                                string[] privateDefaultGateway = entry.Read(HCUtils.PrivateDefaultGateWay).Split(',');
+                                string[] privatePreferredDNS = entry.Read(HCUtils.PrivatePrefferedDNS).Split(',');
 
                                 ArrayList physicalNICS = mSettings.getPysicalNICNames();
                                 string pNicName = string.Empty;
