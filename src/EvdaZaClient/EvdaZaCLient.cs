@@ -125,17 +125,17 @@ namespace EvdaZa
             {
                 bool willBeRestarted = false;
                 int hcConfigFlg = 0;
-                int m_nHCFlag = 0;
+                int hcFlag = 0;
 
                 try
                 {
-                    if (!int.TryParse(entry.Read(HCUtils.HCFlag), out m_nHCFlag))
+                    if (!int.TryParse(entry.Read(HCUtils.HCFlag), out hcFlag))
                     {
-                        m_nHCFlag = 0;
+                        hcFlag = 0;
                     }
-                    if (m_nHCFlag > 0)
+                    if (hcFlag > 0)
                     {
-                        string strValue = entry.Read(("Config" + m_nHCFlag.ToString()), false);
+                        string strValue = entry.Read(("Config" + hcFlag.ToString()), false);
                         if (!string.IsNullOrEmpty(strValue))
                         {
                             hcConfigFlg = int.Parse(strValue);
@@ -157,7 +157,7 @@ namespace EvdaZa
                 {
                     willBeRestarted = false;
 
-                    switch (m_nHCFlag)
+                    switch (hcFlag)
                     {
                         case 1:
                             {
@@ -381,7 +381,7 @@ namespace EvdaZa
                             }
                     }
 
-                    entry.Write(("Config" + m_nHCFlag.ToString()), 1, false);
+                    entry.Write(("Config" + hcFlag.ToString()), 1, false);
 
                     if (willBeRestarted)
                     {
